@@ -81,8 +81,9 @@ namespace ZalteDex.Tests
         /// <summary>Adds a file; without urls it is served from its blob's local path.</summary>
         public Pub Add(string path, byte[] data, bool gz = false, params string[] urls)
         {
-            var e = new Dictionary<string, object> { { "path", path }, { "size", data.Length }, { "sha256", Sha(data) } };
-            string blob = Path.Combine(dir, "files", Sha(data) + (gz ? ".gz" : ""));
+            string sha = Sha(data);
+            var e = new Dictionary<string, object> { { "path", path }, { "size", data.Length }, { "sha256", sha } };
+            string blob = Path.Combine(dir, "files", sha + (gz ? ".gz" : ""));
             byte[] stored = gz ? Gzip(data) : data;
             File.WriteAllBytes(blob, stored);
             if (gz) { e["gz"] = true; e["gzsize"] = stored.Length; }
@@ -164,7 +165,7 @@ namespace ZalteDex.Tests
             Form = f;
         }
 
-        public T Get<T>(string field) where T : class
+        public T Get<T>(string field)
         {
             return (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
         }
@@ -178,8 +179,7 @@ namespace ZalteDex.Tests
         /// <summary>Waits until the work that a click or the start began has finished, or the window has closed.</summary>
         public void WaitIdle()
         {
-            FieldInfo busy = typeof(MainForm).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance);
-            Cli.WaitFor(() => { try { return Closed || !OnUi(() => (bool)busy.GetValue(Form)); } catch (Exception) { return Closed; } }, "the window's work");
+            Cli.WaitFor(() => { try { return Closed || !OnUi(() => Get<bool>("busy")); } catch (Exception) { return Closed; } }, "the window's work");
         }
 
         public void Dispose()
