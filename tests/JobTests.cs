@@ -166,9 +166,11 @@ namespace ZalteDex.Tests
             string root = Path.Combine(Cli.TempDir(), "game");
             using (Process game = Process.Start("sleep", "60"))
             {
-                // A terminal of its own, so that Ctrl+C reaches the updater as from a keyboard.
-                string cmd = "mono '" + Cli.Exe + "' --silent --root '" + root + "' --manifest none.json --pid " + game.Id;
+                // A terminal of its own, so that Ctrl+C reaches the updater as from a keyboard; Mono
+                // hears it only on a terminal it knows (TERM), and the shell gives its place to mono.
+                string cmd = "exec mono '" + Cli.Exe + "' --silent --root '" + root + "' --manifest none.json --pid " + game.Id;
                 var psi = new ProcessStartInfo("script", "-qec \"" + cmd + "\" /dev/null") { UseShellExecute = false, RedirectStandardInput = true };
+                psi.EnvironmentVariables["TERM"] = "xterm";
                 using (Process p = Process.Start(psi))
                 {
                     string log = InRoot(root, "BelveRix/update.log");
