@@ -138,7 +138,7 @@ namespace ZalteDex
         public void CleanupOld()
         {
             List<string> olds = new List<string> { selfPath + ".old" };
-            if (Root != null) olds.Add(Path.Combine(Root, "ZalteDex.exe.old"));
+            if (Root != null) olds.Add(Path.Combine(Root, UpdaterExe + ".old"));
             foreach (string p in olds)
             {
                 // Failing to delete an old copy only logs. The next run tries again.

@@ -59,7 +59,7 @@ namespace ZalteDex
 
             int y = 76;
             pnlInstall = new Panel { Location = new Point(16, y), Size = new Size(528, 74), Visible = installMode };
-            txtDir = new TextBox { Location = new Point(0, 20), Size = new Size(428, 23), Text = opt.Root ?? "C:\\Games\\BelveRix" };
+            txtDir = new TextBox { Location = new Point(0, 20), Size = new Size(428, 23), Text = opt.Root ?? Engine.DefaultInstallDir };
             btnBrowse = new Button { Text = "Обзор…", Location = new Point(436, 19), Size = new Size(92, 25) };
             btnBrowse.Click += (s, e) => Browse();
             chkShortcut = new CheckBox { Text = "Создать ярлык на рабочем столе", Checked = true, AutoSize = true, Location = new Point(0, 50) };
@@ -318,7 +318,7 @@ namespace ZalteDex
             // The bar runs 0..1000 for tenths of a percent; done is clamped to Total so overshoot
             // cannot exceed Maximum. E.g. 250 MB of 1000 MB gives 250.
             bar.Value = p.Total > 0 ? (int)(done * 1000 / p.Total) : 0;
-            string d = (p.Phase == "Скачивание" ? "Скачано " : "Проверено ") + Fmt.Size(done) + " из " + Fmt.Size(p.Total);
+            string d = (p.Phase == Engine.PhaseDownload ? "Скачано " : "Проверено ") + Fmt.Size(done) + " из " + Fmt.Size(p.Total);
             if (p.Speed > 0)
             {
                 d += "    " + Fmt.Size((long)p.Speed) + "/с";

@@ -326,7 +326,7 @@ internal static class Program {
         try {
             // Without --root, the updater's own folder is used when it already holds the game;
             // otherwise the fixed default folder, which means a fresh install.
-            string root = opt.Root ?? (Engine.IsGameDir(Engine.SelfDir) ? Engine.SelfDir : "C:\\Games\\BelveRix");
+            string root = opt.Root ?? (Engine.IsGameDir(Engine.SelfDir) ? Engine.SelfDir : Engine.DefaultInstallDir);
             // Install mode is decided before SetRoot, from whether the folder already looks like a
             // game folder.
             bool firstInstall = !Engine.IsGameDir(root);
