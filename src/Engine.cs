@@ -378,22 +378,22 @@ namespace ZalteDex
         void CheckDiskSpace(List<ManifestFile> need)
         {
             // This is a 64 MiB reserve on top of the files themselves.
-            long need_ = 64L * 1024 * 1024;
+            long required = 64L * 1024 * 1024;
             foreach (ManifestFile f in need)
             {
                 // This counts the final file plus, for gz, the compressed part that exists
                 // alongside it until Finish. Bytes already in a part are subtracted. For example,
                 // a 100 MB gz file of 40 MB with 10 MB already in its part needs 64 + 100 + 40 −
                 // 10 = 194 MB.
-                need_ += f.Size + (f.Gz ? f.DlSize : 0); // результат + сжатая часть
+                required += f.Size + (f.Gz ? f.DlSize : 0); // результат + сжатая часть
                 FileInfo part = new FileInfo(PartPath(f));
-                if (part.Exists) need_ -= part.Length; // докачиваемое уже на месте
+                if (part.Exists) required -= part.Length; // докачиваемое уже на месте
             }
             try
             {
                 DriveInfo di = new DriveInfo(Path.GetPathRoot(Root));
-                if (di.AvailableFreeSpace < need_)
-                    throw new UpdateException("Недостаточно места на диске " + di.Name + ": нужно " + Fmt.Size(need_) + ", свободно " + Fmt.Size(di.AvailableFreeSpace) + ".");
+                if (di.AvailableFreeSpace < required)
+                    throw new UpdateException("Недостаточно места на диске " + di.Name + ": нужно " + Fmt.Size(required) + ", свободно " + Fmt.Size(di.AvailableFreeSpace) + ".");
             }
             catch (ArgumentException) { }
         }
