@@ -1,8 +1,6 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -12,10 +10,8 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Web.Script.Serialization;
 
 namespace ZalteDex
 {
