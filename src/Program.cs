@@ -17,7 +17,6 @@ namespace ZalteDex {
 internal class Options {
     public const string DefaultManifest = "https://updates.example/update/manifest.json";
 
-    public Options() { }
     public string Manifest = DefaultManifest;
     public int Pid;
     public string Root;
@@ -88,7 +87,6 @@ internal class ManifestFile {
     public long GzSize;
     public long DlSize;            // сколько скачивать
     public List<string> Urls = new List<string>();
-    public ManifestFile() { }
 }
 
 /// <summary>Манифест обновления.</summary>
@@ -168,13 +166,11 @@ internal class ProgressInfo {
     public string Phase;
     public long Done, Total;
     public double Speed;          // байт/с (когда актуально)
-    public ProgressInfo() { }
 }
 
 /// <summary>Итоги обновления.</summary>
 internal class UpdateResult {
     public int Fetched, Deleted;
-    public UpdateResult() { }
 }
 
 /// <summary>Лог обновления.</summary>
